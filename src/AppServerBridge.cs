@@ -329,7 +329,9 @@ namespace AppServerBridge
             this.g_valueA = valueA;
             this.g_valueB = valueB;
 
-            // This replaces the channel reference without closing the previous one.
+            // The previous channel, faulted or not, is aborted before it is replaced.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
         }
 
