@@ -353,9 +353,8 @@ namespace AppServerBridge
                 this.g_data_in = p_data_in;
                 // The caller must pass an array. Any other type throws InvalidCastException, which
                 // is reported as a COMException.
-                object[] p_data_in_aux = (object[])p_data_in;
                 object[] p_data_out_aux;
-                int resultado = com.ProgramLogin(p_data_in_aux, out p_data_out_aux, out p_txtError);
+                int resultado = com.ProgramLogin((object[])p_data_in, out p_data_out_aux, out p_txtError);
                 p_data_out = p_data_out_aux;
                 return resultado;
             }
@@ -476,10 +475,9 @@ namespace AppServerBridge
         {
             try
             {
-                object[] ArrPrograma = (object[])pArrPrograma;
                 object[] result;
 
-                this.com.BuscarPathProgramaArreglo(ArrPrograma, pStParams, pStTipUsua, pStCodUsua, out result);
+                this.com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out result);
                 pDataOUT = result;
             }
             catch (FaultException e)
@@ -504,9 +502,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] p_data_in = (object[])pDataIN;
-                int result = com.GenerarRMT(p_data_in);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -530,8 +526,7 @@ namespace AppServerBridge
         {
             try
             {
-                object[] p_data_in = (object[])pDataIN;
-                this.com.AsignaEmpresa(p_data_in);
+                this.com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException e)
             {
