@@ -50,8 +50,8 @@ namespace AppServerBridge
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KPnEntcp()
         {
@@ -315,7 +315,7 @@ namespace AppServerBridge
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_host, this.g_port);
             // ProgramLogin returns 0 when the login call itself cannot reach the server. In that
             // case no exception is thrown here, and the retried call that follows meets the
             // connection failure instead.
@@ -326,8 +326,8 @@ namespace AppServerBridge
         #region IAppServerClient methods
         public void Set_Appserver(string valueA, string valueB)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_host = valueA;
+            this.g_port = valueB;
 
             // The previous channel, faulted or not, is aborted before it is replaced.
             if (com != null)
